@@ -27,6 +27,27 @@ namespace SroLogin
         public string CipherTextBase64 { get; set; } = "";
     }
 
+    /// <summary>
+    /// One saved game account, bound to the silkroad.exe path it was added under. The password and
+    /// recovery fields hold ProfileStore.ProtectPassword output, never plain text.
+    /// </summary>
+    public sealed class AccountProfile
+    {
+        public string ProfileId { get; set; } = "";
+        public string ClientPath { get; set; } = "";
+        public string ProfileName { get; set; } = "";
+        public string GameId { get; set; } = "";
+        public string EncryptedPassword { get; set; } = "";
+        public string EncryptedRecoveryEmail { get; set; } = "";
+        public string EncryptedRecoverySecret { get; set; } = "";
+        public string DefaultCharacter { get; set; } = "";
+        public int CharacterRegisterSlot { get; set; }
+        public bool AutoLogin { get; set; }
+        public bool AutoReconnect { get; set; }
+        public bool TrackOnStartup { get; set; }
+        public bool NeedsCharacterTraining { get; set; }
+    }
+
     internal sealed class BackupPayload
     {
         public int Version { get; set; } = 1;
