@@ -109,11 +109,11 @@ namespace SroLogin
             // handlers tell rows apart.
             var loginButton = new Button { Content = "▶ Login", Height = 32, Width = 82, Padding = new Thickness(2, 0, 2, 0), Foreground = Brushes.White, FontSize = 12, FontWeight = FontWeights.SemiBold, Tag = profile, ToolTip = "Bu profil ile Silkroad girişini başlat" };
             loginButton.SetResourceReference(Button.StyleProperty, "BlueBtn");
-            loginButton.Click += ProfileLaunch_Click;
+            loginButton.Click += StartSelectedProfileLogin_Click;
             Grid.SetColumn(loginButton, 0); actionGrid.Children.Add(loginButton);
             var exitButton = new Button { Content = "■ Exit", Height = 32, Width = 58, Padding = new Thickness(2, 0, 2, 0), Foreground = Brushes.White, FontSize = 12, Tag = profile, ToolTip = "Bu profile bağlı çalışan client'i kapat" };
             exitButton.SetResourceReference(Button.StyleProperty, "NavBtn");
-            exitButton.Click += ProfileExit_Click;
+            exitButton.Click += StopProfile_Click;
             Grid.SetColumn(exitButton, 2); actionGrid.Children.Add(exitButton);
             var editButton = new Button { Content = "Edit", Height = 32, Width = 54, Padding = new Thickness(2, 0, 2, 0), Foreground = Brushes.White, FontSize = 12, Tag = profile, ToolTip = "Bu profilin hesap ve karakter bilgilerini düzenle", Visibility = _securityAdministratorMode ? Visibility.Visible : Visibility.Collapsed };
             editButton.SetResourceReference(Button.StyleProperty, "NavBtn");
