@@ -218,7 +218,7 @@ internal static class BackupStore
     /// Produces a 32-byte key, which gives AES-256. Only the byte copy of the password can be
     /// zeroed here; the string cannot.
     /// </summary>
-    private static byte[] DeriveKey(string password, byte[] salt, int iterations)
+    internal static byte[] DeriveKey(string password, byte[] salt, int iterations)
     {
         var passwordBytes = System.Text.Encoding.UTF8.GetBytes(password);
         try

@@ -7,14 +7,13 @@ namespace SroLogin;
 
 /// <summary>
 /// Keeps the master password and the recovery answer only as PBKDF2-SHA256 verifiers with random
-/// salts, derived as BackupStore derives its key; neither secret is written. Each call reads the
+/// salts, derived with BackupStore's key derivation; neither secret is written. Each call reads the
 /// file again, because a backup restore replaces it underneath.
 /// </summary>
 internal static class SecuritySettingsStore
 {
     private const int Iterations = 240_000;
     private const int SaltSize = 32;
-    private const int HashSize = 32;
     private static readonly string SecurityPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SroLogin", "security-v2.json");
 
     private sealed class SecurityRecord
@@ -59,7 +58,7 @@ internal static class SecuritySettingsStore
     /// <summary>
     /// 8 to 128 characters; the answer is compared case-sensitively.
     /// </summary>
-    public static bool ValidRecoveryAnswer(string answer) => answer != null && answer.Length >= 8 && answer.Length <= 128;
+    public static bool ValidRecoveryAnswer(string answer) => answer.Length >= 8 && answer.Length <= 128;
 
     public static void SetRecoveryAnswer(string currentMaster, string answer)
     {
@@ -106,7 +105,7 @@ internal static class SecuritySettingsStore
     private static (string SaltBase64, string HashBase64) NewVerifier(string secret)
     {
         var salt = RandomNumberGenerator.GetBytes(SaltSize);
-        return (Convert.ToBase64String(salt), Convert.ToBase64String(Derive(secret, salt)));
+        return (Convert.ToBase64String(salt), Convert.ToBase64String(BackupStore.DeriveKey(secret, salt, Iterations)));
     }
 
     /// <summary>
@@ -114,7 +113,7 @@ internal static class SecuritySettingsStore
     /// </summary>
     private static bool Matches(string secret, string saltBase64, string hashBase64)
     {
-        if (secret == null || string.IsNullOrEmpty(saltBase64) || string.IsNullOrEmpty(hashBase64))
+        if (string.IsNullOrEmpty(saltBase64) || string.IsNullOrEmpty(hashBase64))
         {
             return false;
         }
@@ -122,25 +121,12 @@ internal static class SecuritySettingsStore
         try
         {
             var expected = Convert.FromBase64String(hashBase64);
-            var actual = Derive(secret, Convert.FromBase64String(saltBase64));
+            var actual = BackupStore.DeriveKey(secret, Convert.FromBase64String(saltBase64), Iterations);
             return CryptographicOperations.FixedTimeEquals(actual, expected);
         }
         catch (FormatException)
         {
             return false;
-        }
-    }
-
-    private static byte[] Derive(string secret, byte[] salt)
-    {
-        var secretBytes = Encoding.UTF8.GetBytes(secret);
-        try
-        {
-            return Rfc2898DeriveBytes.Pbkdf2(secretBytes, salt, Iterations, HashAlgorithmName.SHA256, HashSize);
-        }
-        finally
-        {
-            CryptographicOperations.ZeroMemory(secretBytes);
         }
     }
 
