@@ -90,7 +90,7 @@ namespace SroLogin
                     // Without a template no character can be picked, so no client is started for nothing.
                     var template = firstManualLogin ? null : LoadTemplate(profile.ProfileId);
                     if (!firstManualLogin && template == null)
-                        return Fail(pid, log, $"{NoCharacterText}: Nick eşleşmesi için bu profilin kayıtlı nick şablonu yok; ilk girişi elle yapın.");
+                        return Fail(pid, log, "Nick eşleşmesi için bu profilin kayıtlı nick şablonu yok; ilk girişi elle yapın.");
                     if (cancelled()) return Fail(pid, log, StoppedText);
 
                     var launch = EdxCoreLauncher.LaunchFromSilkroadPath(launcherPath);
