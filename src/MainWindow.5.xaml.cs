@@ -191,7 +191,6 @@ namespace SroLogin
                     .Where(kvp => IsProcessAlive(kvp.Value) && _profileStartedAt.ContainsKey(kvp.Key))
                     .Select(kvp => new RuntimeClientState { ProfileId = kvp.Key, ProcessId = kvp.Value, StartedAt = _profileStartedAt[kvp.Key] })
                     .ToList();
-                Directory.CreateDirectory(Path.GetDirectoryName(RuntimeClientsPath)!);
                 var tmp = RuntimeClientsPath + ".tmp";
                 File.WriteAllText(tmp, JsonSerializer.Serialize(rows));
                 File.Move(tmp, RuntimeClientsPath, true);
