@@ -75,9 +75,9 @@ internal static class EdxCoreLauncher
     }
 
     /// <summary>
-    /// Returns a failed result instead of throwing when the path is missing, the client is missing
-    /// or CreateProcessW fails. On success the client has been resumed and both returned handles
-    /// are closed.
+    /// Returns a failed result instead of throwing when the path is missing, the client is missing,
+    /// CreateProcessW fails or the temp log cannot be written. On success the client has been
+    /// resumed and both returned handles are closed.
     /// </summary>
     internal static LaunchResult LaunchFromSilkroadPath(string silkroadExePath)
     {
@@ -147,8 +147,14 @@ internal static class EdxCoreLauncher
             log.AppendLine("Amaç: edxLoader'ın temel CreateProcess(CREATE_SUSPENDED) başlatma akışını");
             log.AppendLine("üçüncü taraf DLL enjekte etmeden ayrı olarak doğrulamaktır.");
             // The log is written while the client is still suspended, so it exists before the
-            // client runs any code.
-            File.WriteAllText(logPath, log.ToString(), Encoding.UTF8);
+            // client runs any code. When it cannot be written the suspended client is ended, as
+            // below, and a failed result is returned.
+            try { File.WriteAllText(logPath, log.ToString(), Encoding.UTF8); }
+            catch (Exception ex)
+            {
+                try { Process.GetProcessById((int)info.dwProcessId).Kill(); } catch { }
+                return Fail($"Client oluşturuldu fakat başlatma logu yazılamadı.\n{ex.Message}");
+            }
 
             var resumeResult = ResumeThread(info.hThread);
             // ResumeThread returns uint.MaxValue, which is (DWORD)-1, on failure. Otherwise it
