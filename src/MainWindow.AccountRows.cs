@@ -117,7 +117,7 @@ namespace SroLogin
             Grid.SetColumn(exitButton, 2); actionGrid.Children.Add(exitButton);
             var editButton = new Button { Content = "Edit", Height = 32, Width = 54, Padding = new Thickness(2, 0, 2, 0), Foreground = Brushes.White, FontSize = 12, Tag = profile, ToolTip = "Bu profilin hesap ve karakter bilgilerini düzenle", Visibility = _securityAdministratorMode ? Visibility.Visible : Visibility.Collapsed };
             editButton.SetResourceReference(Button.StyleProperty, "NavBtn");
-            editButton.Click += ViewOtherAccountInfo_Click;
+            editButton.Click += EditAccount_Click;
             Grid.SetColumn(editButton, 4); actionGrid.Children.Add(editButton);
             var delButton = new Button { Content = "Del", Height = 32, Width = 42, Padding = new Thickness(2, 0, 2, 0), Foreground = Brushes.White, FontSize = 12, Tag = profile, ToolTip = "Yalnızca bu SrOLoader profil kaydını sil", Visibility = _securityAdministratorMode ? Visibility.Visible : Visibility.Collapsed };
             delButton.SetResourceReference(Button.StyleProperty, "NavBtn");
