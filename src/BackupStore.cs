@@ -111,17 +111,17 @@ internal static class BackupStore
                 preparedFiles.Add((full, Convert.FromBase64String(kv.Value)));
             }
 
-            foreach (var (Path, Bytes) in preparedFiles)
+            foreach (var (path, bytes) in preparedFiles)
             {
-                var folder = System.IO.Path.GetDirectoryName(Path);
+                var folder = Path.GetDirectoryName(path);
                 if (!string.IsNullOrWhiteSpace(folder))
                 {
                     Directory.CreateDirectory(folder);
                 }
 
-                var tmp = Path + ".restore.tmp";
-                File.WriteAllBytes(tmp, Bytes);
-                File.Move(tmp, Path, true);
+                var tmp = path + ".restore.tmp";
+                File.WriteAllBytes(tmp, bytes);
+                File.Move(tmp, path, true);
             }
 
             // This check runs after the files are written, so it reads the settings as the restore
@@ -137,9 +137,9 @@ internal static class BackupStore
         }
         finally
         {
-            foreach (var (_, Bytes) in preparedFiles)
+            foreach (var (_, bytes) in preparedFiles)
             {
-                CryptographicOperations.ZeroMemory(Bytes);
+                CryptographicOperations.ZeroMemory(bytes);
             }
         }
     }
