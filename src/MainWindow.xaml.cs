@@ -238,7 +238,7 @@ namespace SroLogin
             panel.Children.Add(new TextBlock { Text=question, Foreground=Brushes.White, TextWrapping=TextWrapping.Wrap, Margin=new(0,0,0,12)});
             PasswordBox field = new() { Height=35, Background=new SolidColorBrush(Color.FromRgb(15,32,48)), Foreground=Brushes.White };
             panel.Children.Add(field);
-            StackPanel actions = new() { Orientation=Orientation.Horizontal, HorizontalAlignment=System.Windows.HorizontalAlignment.Right, Margin=new(0,14,0,0)};
+            StackPanel actions = new() { Orientation=Orientation.Horizontal, HorizontalAlignment=HorizontalAlignment.Right, Margin=new(0,14,0,0)};
             Button cancel = new() { Content="İptal", Width=75, Height=32, Margin=new(0,0,8,0) };
             cancel.Click += (_,_) => prompt.DialogResult=false;
             Button ok = new() { Content="Devam", Width=90, Height=32, IsDefault=true };
@@ -396,8 +396,7 @@ namespace SroLogin
             if (string.IsNullOrWhiteSpace(value))
                 return 0;
 
-            int parsed;
-            return int.TryParse(new string(value.Where(char.IsDigit).ToArray()), out parsed) ? parsed : 0;
+            return int.TryParse(new string(value.Where(char.IsDigit).ToArray()), out var parsed) ? parsed : 0;
         }
 
         private async Task CheckForUpdateAsync()
